@@ -43,6 +43,7 @@ public sealed class AppEntry : INotifyPropertyChanged
             _selectedWindowIndex = normalized;
             OnPropertyChanged(nameof(SelectedWindowIndex));
             OnPropertyChanged(nameof(WindowLabel));
+            OnPropertyChanged(nameof(CurrentWindow));
         }
     }
 

@@ -306,6 +306,14 @@ public partial class SwitcherWindow : Window
         ItemClicked?.Invoke(app);
     }
 
+    /// <summary>Walks up from the element under the mouse to the nearest <typeparamref name="T"/>.</summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current != null && current is not T)
+            current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
+        return current as T;
+    }
+
     private void OnMouseWheel(object sender, MouseWheelEventArgs e)
     {
         if (!IsOpen) return;
