@@ -22,7 +22,7 @@ public sealed class WindowListService
     private static readonly HashSet<string> SkipProcesses = new(StringComparer.OrdinalIgnoreCase)
     {
         "TextInputHost", "ShellExperienceHost", "SearchHost", "SearchApp",
-        "StartMenuExperienceHost", "LockApp", "Widgets", "WidgetService", "ApplicationFrameHost"
+        "StartMenuExperienceHost", "LockApp", "Widgets", "WidgetService"
     };
 
     private readonly MruTracker _mru;
@@ -105,7 +105,7 @@ public sealed class WindowListService
         if (pid == 0 || pid == OwnPid) return;
 
         var process = ProcessName(pid);
-        if (process.Length == 0 || (SkipProcesses.Contains(process) && !process.Equals("ApplicationFrameHost", StringComparison.OrdinalIgnoreCase))) return;
+        if (process.Length == 0 || SkipProcesses.Contains(process)) return;
 
         // UWP frame host: the real program lives in a child window owned by another process.
         uint effectivePid = pid;
