@@ -95,8 +95,7 @@ public sealed class WindowListService
         var title = WindowTitle(hwnd);
         if (title.Length == 0) return;
 
-        Native.RECT rect;
-        if (Native.GetWindowRect(hwnd, out rect))
+        if (Native.GetWindowRect(hwnd, out var rect))
         {
             if (rect.Width <= 1 || rect.Height <= 1) return;
         }

@@ -42,8 +42,7 @@ internal static class IntegrityLevel
                     return -1;
                 var sidAndAttrs = Marshal.ReadIntPtr(buffer); // TOKEN_MANDATORY_LABEL.Label.Sid
                 var subAuthorityCount = Marshal.ReadByte(GetSidSubAuthorityCount(sidAndAttrs), 0);
-                var rid = Marshal.ReadInt32(GetSidSubAuthority(sidAndAttrs, subAuthorityCount - 1), 0);
-                return rid;
+                return Marshal.ReadInt32(GetSidSubAuthority(sidAndAttrs, subAuthorityCount - 1), 0);
             }
             finally
             {
