@@ -203,7 +203,7 @@ public sealed class WindowListService
     private static string WindowTitle(nint hwnd)
     {
         var sb = new StringBuilder(512);
-        if (Native.SendMessageTimeout(hwnd, Native.WM_GETTEXT, (nint)sb.Capacity, sb,
+        if (Native.SendMessageTimeout(hwnd, Native.WM_GETTEXT, sb.Capacity, sb,
             Native.SMTO_ABORTIFHUNG, 120, out _) != IntPtr.Zero)
             return sb.ToString().Trim();
         return "";

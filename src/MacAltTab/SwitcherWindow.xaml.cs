@@ -205,7 +205,7 @@ public partial class SwitcherWindow : Window
     {
         var app = Selected;
         if (app == null || app.WindowCount < 2) { Subtitle.Text = ""; return; }
-        string title = _settings.ShowWindowTitle ? " · " + app.CurrentWindow!.Title : "";
+        string title = _settings.ShowWindowTitle ? " · " + app.CurrentWindow.Title : "";
         Subtitle.Text = Loc.T("WindowInfo", app.SelectedWindowIndex + 1, app.WindowCount) + title + " · " + Loc.T("CycleHint");
     }
 
